@@ -1,0 +1,9 @@
+namespace ZWave.Enums
+{
+    public enum CommunicationSourceTypes
+    {
+        SerialPort,
+
+        File,
+    }
+}

@@ -1,0 +1,11 @@
+namespace ZWave.Enums
+{
+    public enum CommunicationStatuses
+    {
+        Busy,
+
+        Done,
+
+        Failed,
+    }
+}

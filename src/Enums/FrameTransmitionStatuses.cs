@@ -1,0 +1,11 @@
+namespace ZWave.Enums
+{
+    public enum FrameTransmitionStatuses
+    {
+        Sent,
+
+        Received,
+
+        NotValidReceived,
+    }
+}

@@ -1,0 +1,4 @@
+namespace ZWave
+{
+    public delegate void FormattedStringDelegate(string message, params object[] args);
+}

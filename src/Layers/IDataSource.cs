@@ -1,0 +1,7 @@
+namespace ZWave.Layers
+{
+    public interface IDataSource
+    {
+        string SourceName { get; set; }
+    }
+}

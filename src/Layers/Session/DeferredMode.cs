@@ -1,0 +1,8 @@
+namespace ZWave.Layers.Session
+{
+    public enum DeferredMode
+    {
+        Normal,
+        KeepOpened,
+    }
+}

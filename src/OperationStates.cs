@@ -1,0 +1,17 @@
+namespace ZWave
+{
+    public enum OperationStates
+    {
+        Queued,
+
+        Running,
+
+        Completed,
+
+        RunThenCompleted,
+
+        RunThenFailed,
+
+        Failed,
+    }
+}
