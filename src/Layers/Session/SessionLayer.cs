@@ -523,7 +523,7 @@ namespace ZWave.Layers.Session
         /// </summary>
         private void Next(OperationBase operation, IDataFrame frame)
         {
-            if (operation.State == OperationStates.Waiting ||
+            if (operation.State == OperationStates.Queued ||
                 operation.State == OperationStates.Running)
             {
                 if (frame != null)
@@ -544,12 +544,12 @@ namespace ZWave.Layers.Session
             }
         }
         /// <summary>
-        /// While the operation is Waiting or Running and the session ids match, every follow-up
+        /// While the operation is Queued or Running and the session ids match, every follow-up
         /// operation it yields is queued as normal work until it yields null.
         /// </summary>
         private void NextAfterDefferedQueueHandled(OperationBase operation, Byte nodeId, Byte sessionId)
         {
-            if (operation.State == OperationStates.Waiting ||
+            if (operation.State == OperationStates.Queued ||
                 operation.State == OperationStates.Running)
             {
                 if (sessionId == operation.SessionId)
@@ -570,7 +570,7 @@ namespace ZWave.Layers.Session
         /// </summary>
         private void NextAfterOperationCompleted(OperationBase operation, OperationBase completedOperation)
         {
-            if (operation.State == OperationStates.Waiting ||
+            if (operation.State == OperationStates.Queued ||
                 operation.State == OperationStates.Running)
             {
                 if (completedOperation.SessionId == operation.SessionId)

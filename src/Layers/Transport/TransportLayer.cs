@@ -109,7 +109,7 @@ namespace ZWave.Layers.Transport
                     {
                         var spds = (SerialPortDataSource)dataSource;
 
-                        if (spds.BaudRate != BaudRates.None)
+                        if (spds.BaudRate != BaudRates.Unknown)
                         {
                             this.Open(sessionId, spds.SourceName, spds.BaudRate);
                         }
