@@ -390,9 +390,25 @@ namespace ZWave
             return null;
         }
 
+        /// <summary>
+        /// Gives, one a call, the Operation of each CompletedMacroOperationUnit whose
+        /// CompletedOperation has completed, after running the unit's Func; each unit leaves the
+        /// list once used. Returns null when none is left to start.
+        /// </summary>
         internal OperationBase NextAfterOperationCompleted()
         {
-            return null;
+            var unit = this.CompletedMacroOperationUnits.FirstOrDefault(x => x.CompletedOperation.IsCompleted);
+            if (unit == null)
+            {
+                return null;
+            }
+
+            this.CompletedMacroOperationUnits.Remove(unit);
+            if (unit.Func != null)
+            {
+                unit.Func(unit);
+            }
+            return unit.Operation;
         }
     }
 }

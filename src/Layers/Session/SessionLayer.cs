@@ -366,8 +366,9 @@ namespace ZWave.Layers.Session
                     }
 
                     // Completed and Failed are final. The callback runs on the worker thread
-                    // before the operation is dropped, and an exclusive one frees its session so
-                    // the next exclusive operation can start.
+                    // before the operation is dropped, an exclusive one frees its session so the
+                    // next exclusive operation can start, and the running operations of its
+                    // session may queue their follow-up operations.
                     if (this.runningOperations[j].State == OperationStates.Completed ||
                         this.runningOperations[j].State == OperationStates.Failed)
                     {
@@ -379,6 +380,11 @@ namespace ZWave.Layers.Session
                         if (this.runningOperations[j].IsRunningExclusive)
                         {
                             this.runningExclusiveSessions.Remove(this.runningOperations[j].SessionId);
+                        }
+
+                        foreach (OperationBase operation in this.runningOperations)
+                        {
+                            NextAfterOperationCompleted(operation, this.runningOperations[j]);
                         }
 
                         this.runningOperations.RemoveAt(j);
@@ -644,15 +650,15 @@ namespace ZWave.Layers.Session
 
 
         /// <summary>
-        /// Only flags the request. blockWorker is set to true, so the worker stays asleep until
-        /// some other event releases it, and the next Wait then clears runningOperations.
+        /// Flags the request and releases the worker, whose next Wait then clears
+        /// runningOperations.
         /// </summary>
         public void ClearQueue()
         {
             lock (locker)
             {
                 this.IsClearOperationsRequested = true;
-                this.blockWorker = true;
+                this.blockWorker = false;
                 Monitor.Pulse(locker);
             }
         }
@@ -720,13 +726,17 @@ namespace ZWave.Layers.Session
         private System.Threading.AutoResetEvent mClosingWaitHandle;
 
         /// <summary>
-        /// Only records the handle and the flag. The handle is set later from Wait, the next time
+        /// Records the handle and the flag and wakes the worker. The handle is set from Wait once
         /// the worker blocks with nothing queued and no non-service operation running.
         /// </summary>
         public void WaitOperationsCompleted(System.Threading.AutoResetEvent waitHandle)
         {
-            this.mClosingWaitHandle = waitHandle;
-            mIsClosing = true;
+            lock (locker)
+            {
+                this.mClosingWaitHandle = waitHandle;
+                mIsClosing = true;
+                Monitor.Pulse(locker);
+            }
         }
 
         /// <summary>
