@@ -37,7 +37,7 @@ namespace ZWave.Tests
     {
         public ITransportLayer TransportLayer;
         public BlockingCollection<CommandMessage> Written = new BlockingCollection<CommandMessage>();
-        public BlockingCollection<string> Clients = new BlockingCollection<string>();
+        public List<string> Clients = new List<string>();
 
         public bool ReadMode
         {
