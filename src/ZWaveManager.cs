@@ -156,7 +156,7 @@ namespace ZWave
                     feedingSerialPort.Open();
 
                     BinaryReader storageStream = new BinaryReader(new FileStream(path, FileMode.Open,FileAccess.Read, FileShare.ReadWrite, 100));
-                    storageStream.BaseStream.Position = 0;
+                    storageStream.BaseStream.Position = StorageHeader.STORAGE_HEADER_SIZE;
 
                     DataChunk dataChunk = null;
 
@@ -184,9 +184,9 @@ namespace ZWave
 
                     Thread.Sleep(1000);
 
-                    // Reports TotalBytesRecieved after the one-second pause above, but reuses the
-                    // send timing and the sent-byte rate.
-                    Tools._writeDebugDiagnosticMessage(String.Format("recieved {0} bytes in {1} ms ({2} b/sec)", TransportLayer.TotalBytesRecieved, now.Subtract(start).TotalMilliseconds, total * 1000 / now.Subtract(start).TotalMilliseconds),true,true); 
+                    // Reports TotalBytesRecieved after the one-second pause above, over the send
+                    // timing.
+                    Tools._writeDebugDiagnosticMessage(String.Format("recieved {0} bytes in {1} ms ({2} b/sec)", TransportLayer.TotalBytesRecieved, now.Subtract(start).TotalMilliseconds, TransportLayer.TotalBytesRecieved * 1000 / now.Subtract(start).TotalMilliseconds),true,true); 
                     
                     feedingSerialPort.Close();
 

@@ -218,7 +218,7 @@ namespace ZWave.Layers.Transport
                     try
                     {
                         mClient = new SocketAsyncClient();
-                        mClient.DataReceived += new EventHandler<SocketDataReceivedEventArgs>(mClient_DataReceived);
+                        mClient.DataReceived += (sender, e) => mClient_DataReceived(sessionId, e);
                         mClient.Connect(deviceName.Replace("socket:///", ""));
                     }
                     catch (Exception ex)
@@ -282,8 +282,13 @@ namespace ZWave.Layers.Transport
             this.Open(sessionId, deviceName);
         }
 
-        void mClient_DataReceived(object sender, SocketDataReceivedEventArgs e)
+        void mClient_DataReceived(byte sessionId, SocketDataReceivedEventArgs e)
         {
+            TotalBytesRecieved += e.Data.Length;
+            if (q != null)
+            {
+                q(sessionId, new DataChunk(e.Data, sessionId, false));
+            }
         }
 
         void SerialPortDataReceived(byte sessionId, SerialDataReceivedEventArgs e)
