@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 using ZWave.Layers;
 using ZWave.Layers.Session;
@@ -231,12 +230,13 @@ namespace ZWave.Tests
         {
             var client = this.stack.Session.OpenSession();
             var operation = new RequestOperation(0x01, 0x02);
-            var execute = Task.Run(() => new SessionLayerSync(client).Execute(operation));
+            var returned = new ManualResetEventSlim();
+            new Thread(() => { new SessionLayerSync(client).Execute(operation); returned.Set(); }).Start();
 
             this.Next();
-            Assert.False(execute.Wait(300));
+            Assert.False(returned.Wait(300));
             this.stack.FrameLayer.Receive(client.SessionId, 0x02);
-            Assert.True(execute.Wait(2000));
+            Assert.True(returned.Wait(2000));
             Assert.True(operation.IsCompleted);
         }
 
