@@ -269,6 +269,19 @@ namespace ZWave.Tests
         }
 
         [Fact]
+        public void J17_ClearQueueFreesTheSessionOfADroppedExclusiveOperation()
+        {
+            this.stack.Session.ExecuteExclusiveAsync(new RequestOperation(0x01, 0x02));
+            this.Next();
+
+            this.stack.Session.ClearQueue();
+            Assert.True(this.stack.Manager.WaitOperationsCompleted(2000));
+            var next = new RequestOperation(0x03, 0x04);
+            this.stack.Session.ExecuteExclusiveAsync(next);
+            Assert.Same(next.Request, this.Next());
+        }
+
+        [Fact]
         public void J18_SequenceNumbersRunFrom1To126AndStayFixedWithoutAutoIncrement()
         {
             var session = this.stack.Session;

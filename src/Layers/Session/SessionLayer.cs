@@ -510,10 +510,11 @@ namespace ZWave.Layers.Session
                 }
 
                 // A ClearQueue request drops all running operations without running their
-                // CompletedCallback.
+                // CompletedCallback, and frees the sessions of the dropped exclusive ones.
                 if (IsClearOperationsRequested)
                 {
                     this.runningOperations.Clear();
+                    this.runningExclusiveSessions.Clear();
                     IsClearOperationsRequested = false;
                 }
 
