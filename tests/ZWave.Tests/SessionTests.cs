@@ -96,6 +96,9 @@ namespace ZWave.Tests
             var first = new RequestOperation(0x01, 0x02) { UniqueCategory = "get" };
             this.stack.Session.ExecuteAsync(first);
             Assert.Same(first.Request, this.Next());
+            var other = new RequestOperation(0x03, 0x04) { UniqueCategory = "set" };
+            this.stack.Session.ExecuteAsync(other);
+            Assert.Same(other.Request, this.Next());
 
             this.stack.Session.ExecuteAsync(new RequestOperation(0x05, 0x06) { UniqueCategory = "get" });
             Assert.Null(this.Next(300));

@@ -227,6 +227,7 @@ namespace ZWave.Layers.Session
                                 if (rt_op.State != OperationStates.Completed && rt_op.State != OperationStates.Failed)
                                 {
                                     operation = null;
+                                    break;
                                 }
                             }
                         }
@@ -387,7 +388,10 @@ namespace ZWave.Layers.Session
                             NextAfterOperationCompleted(operation, this.runningOperations[j]);
                         }
 
-                        this.runningOperations.RemoveAt(j);
+                        lock (locker)
+                        {
+                            this.runningOperations.RemoveAt(j);
+                        }
                     }
                 }
             }
