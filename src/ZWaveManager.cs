@@ -39,6 +39,8 @@ namespace ZWave
 
         string openedPath;
 
+        string dumpPath;
+
         public ZWaveManager(IFrameLayer frameLayer, IApplicationLayer applicationLayer, FormattedStringDelegate logCallback)
         {
             logger = logCallback;
@@ -75,9 +77,13 @@ namespace ZWave
         void TransportLayer_FileDataSourceReseted(StorageHeader header)
         {
             // A null or invalid header does not replace the one already held, so listeners may
-            // receive an older header, or null if none was ever valid.
+            // receive an older header, or null if none was ever valid. A valid one is read from the
+            // replayed capture, so comment writes then go to that file.
             if (header != null && header.IsValid)
+            {
                 openedStorageHeader = header;
+                openedPath = dumpPath;
+            }
 
             if (FileDataSourceReseted != null)
                 FileDataSourceReseted(openedStorageHeader);
@@ -101,7 +107,7 @@ namespace ZWave
         /// </summary>
         public CommunicationStatuses ConnectToDump(string fileName, Action<long,long> progressCallback)
         {
-            
+            dumpPath = fileName;
 
             var commStatus = TransportLayer.Connect((byte)0xff,  new FileDataSource
             {
@@ -141,7 +147,7 @@ namespace ZWave
         
         /// <summary>
         /// Exceptions from opening the port or reading the file are logged, not thrown, and the
-        /// using block still disposes the port.
+        /// port and the capture file are still disposed.
         /// </summary>
         public void WriteStorageTo(string path,string feedingPort,BaudRates mBaudRate)
         {            
@@ -155,7 +161,7 @@ namespace ZWave
                     feedingSerialPort.WriteTimeout = 1000;
                     feedingSerialPort.Open();
 
-                    BinaryReader storageStream = new BinaryReader(new FileStream(path, FileMode.Open,FileAccess.Read, FileShare.ReadWrite, 100));
+                    using BinaryReader storageStream = new BinaryReader(new FileStream(path, FileMode.Open,FileAccess.Read, FileShare.ReadWrite, 100));
                     storageStream.BaseStream.Position = StorageHeader.STORAGE_HEADER_SIZE;
 
                     DataChunk dataChunk = null;

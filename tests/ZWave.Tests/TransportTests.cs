@@ -244,6 +244,9 @@ namespace ZWave.Tests
             Assert.True(resets.TryTake(out var header, 2000));
             Assert.Equal("two", header.Comment);
             Assert.Equal(new byte[] { 0x05 }, this.Read(4, 1));
+
+            this.stack.Manager.SetStorageComment("three");
+            Assert.Equal("three", new StorageHeader(File.ReadAllBytes(path)).Comment);
         }
 
         [Fact]
@@ -289,6 +292,7 @@ namespace ZWave.Tests
             {
                 this.Connect(1, cable.Paths[1]);
                 this.stack.Manager.WriteStorageTo(path, cable.Paths[0], BaudRates.Rate_115200);
+                Assert.DoesNotContain(Directory.GetFiles("/proc/self/fd"), x => new FileInfo(x).LinkTarget == path);
 
                 Assert.Equal(new byte[] { 0x01, 0x02, 0x03, 0x04, 0x05 }, this.Read(1, 6));
                 Assert.Equal(5, this.stack.Transport.TotalBytesRecieved);
