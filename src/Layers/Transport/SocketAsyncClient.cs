@@ -65,10 +65,12 @@ namespace ZWave.Layers.Transport
                 }
                 catch (SocketException se)
                 {
+                    m_socClient.Close();
                     throw se;
                 }
                 catch (Exception ex)
                 {
+                    m_socClient.Close();
                     throw ex;
                 }
             }

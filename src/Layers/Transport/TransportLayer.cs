@@ -403,6 +403,7 @@ namespace ZWave.Layers.Transport
                 }
                 catch (Exception ex)
                 {
+                    count = 0;
                     Tools._writeDebugDiagnosticMessage(ex.Message, true, true);
                 }
             }
@@ -414,6 +415,7 @@ namespace ZWave.Layers.Transport
                 }
                 catch (Exception ex)
                 {
+                    count = 0;
                     Tools._writeDebugDiagnosticMessage(ex.Message, true, true);
                 }
             }
@@ -508,6 +510,7 @@ namespace ZWave.Layers.Transport
 
                     if (StorageHeader.STORAGE_HEADER_SIZE != reader.Read(buffer, 0, StorageHeader.STORAGE_HEADER_SIZE))
                     {
+                        reader.Close();
                         throw new ApplicationException("Invalid storage file");
                     }
 
@@ -557,6 +560,7 @@ namespace ZWave.Layers.Transport
 
                     if (StorageHeader.STORAGE_HEADER_SIZE != reader.Read(buffer, 0, StorageHeader.STORAGE_HEADER_SIZE))
                     {
+                        reader.Close();
                         throw new ApplicationException("Invalid storage file");
                     }
 
@@ -699,25 +703,31 @@ namespace ZWave.Layers.Transport
 
         public void SetStorageComment(string comment)
         {
-            if (comment != null && sWriter != null)
+            lock (writerLocker)
             {
-                sWriter.Seek(0, System.IO.SeekOrigin.Begin);
+                if (comment != null && sWriter != null)
+                {
+                    sWriter.Seek(0, System.IO.SeekOrigin.Begin);
 
-                mStorageHeader.Comment = comment;
-                sWriter.Write(mStorageHeader.GetBuffer(), 0, StorageHeader.STORAGE_HEADER_SIZE);
-                sWriter.Seek(0, System.IO.SeekOrigin.End);
+                    mStorageHeader.Comment = comment;
+                    sWriter.Write(mStorageHeader.GetBuffer(), 0, StorageHeader.STORAGE_HEADER_SIZE);
+                    sWriter.Seek(0, System.IO.SeekOrigin.End);
+                }
             }
         }
 
         public void SetSecondaryStorageComment(string comment)
         {
-            if (comment != null && sWriterSecondary != null)
+            lock (writerSecondaryLocker)
             {
-                sWriterSecondary.Seek(0, System.IO.SeekOrigin.Begin);
+                if (comment != null && sWriterSecondary != null)
+                {
+                    sWriterSecondary.Seek(0, System.IO.SeekOrigin.Begin);
 
-                mStorageHeaderSecondary.Comment = comment;
-                sWriterSecondary.Write(mStorageHeaderSecondary.GetBuffer(), 0, StorageHeader.STORAGE_HEADER_SIZE);
-                sWriterSecondary.Seek(0, System.IO.SeekOrigin.End);
+                    mStorageHeaderSecondary.Comment = comment;
+                    sWriterSecondary.Write(mStorageHeaderSecondary.GetBuffer(), 0, StorageHeader.STORAGE_HEADER_SIZE);
+                    sWriterSecondary.Seek(0, System.IO.SeekOrigin.End);
+                }
             }
         }
 
