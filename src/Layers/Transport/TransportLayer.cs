@@ -28,7 +28,7 @@ namespace ZWave.Layers.Transport
         
         public long TotalBytesRecieved { get; private set; }
 
-        Action<byte, DataChunk> q;
+        Action<byte, DataChunk> mDataReceived;
 
         int mBaudRate = 115200;
         byte mApiType;
@@ -36,9 +36,9 @@ namespace ZWave.Layers.Transport
         volatile bool isReadCanceled = false;
         long pos = 0;
 
-        public event Action<byte, DataChunk> DataReceived { [MethodImpl(MethodImplOptions.Synchronized)]add { q += value; } [MethodImpl(MethodImplOptions.Synchronized)]remove { q -= value; } }
-        Action<StorageHeader> r;
-        public event Action<StorageHeader> FileDataSourceReseted { [MethodImpl(MethodImplOptions.Synchronized)]add { r += value; } [MethodImpl(MethodImplOptions.Synchronized)]remove { r -= value; } }
+        public event Action<byte, DataChunk> DataReceived { [MethodImpl(MethodImplOptions.Synchronized)]add { mDataReceived += value; } [MethodImpl(MethodImplOptions.Synchronized)]remove { mDataReceived -= value; } }
+        Action<StorageHeader> mFileDataSourceReseted;
+        public event Action<StorageHeader> FileDataSourceReseted { [MethodImpl(MethodImplOptions.Synchronized)]add { mFileDataSourceReseted += value; } [MethodImpl(MethodImplOptions.Synchronized)]remove { mFileDataSourceReseted -= value; } }
 
         public TransportLayer(byte apiType)
         {
@@ -91,9 +91,9 @@ namespace ZWave.Layers.Transport
                                     Tools._writeDebugDiagnosticExceptionMessage(ex.Message);
                                 }
 
-                                if (r != null)
+                                if (mFileDataSourceReseted != null)
                                 {
-                                    r(storageHeader);
+                                    mFileDataSourceReseted(storageHeader);
                                 }
                             }
                             
@@ -285,9 +285,9 @@ namespace ZWave.Layers.Transport
         void mClient_DataReceived(byte sessionId, SocketDataReceivedEventArgs e)
         {
             TotalBytesRecieved += e.Data.Length;
-            if (q != null)
+            if (mDataReceived != null)
             {
-                q(sessionId, new DataChunk(e.Data, sessionId, false));
+                mDataReceived(sessionId, new DataChunk(e.Data, sessionId, false));
             }
         }
 
@@ -335,9 +335,9 @@ namespace ZWave.Layers.Transport
                             dataChunk.Position = sWriter.BaseStream.Position;
                         }
 
-                        if (q != null)
+                        if (mDataReceived != null)
                         {
-                            q(sessionId, dataChunk);
+                            mDataReceived(sessionId, dataChunk);
                         }
                     }
                     catch (Exception ex)
@@ -612,15 +612,15 @@ namespace ZWave.Layers.Transport
                     }
                 }
 
-                if ((dataChunk != null) && (q != null))
+                if ((dataChunk != null) && (mDataReceived != null))
                 {
                     if (sessionId == 255)
                     {
-                        q(dataChunk.SessionId, dataChunk);
+                        mDataReceived(dataChunk.SessionId, dataChunk);
                     }
                     else
                     {
-                        q(sessionId, dataChunk);
+                        mDataReceived(sessionId, dataChunk);
                     }
                 }
             }
@@ -656,15 +656,15 @@ namespace ZWave.Layers.Transport
                     var dataChunk = DataChunk.ReadDataChunk(ref isComplete, reader);
                     pos = reader.BaseStream.Position;
 
-                    if ((dataChunk != null) && (q != null))
+                    if ((dataChunk != null) && (mDataReceived != null))
                     {
                         if (sessionId == 255)
                         {
-                            q(dataChunk.SessionId, dataChunk);
+                            mDataReceived(dataChunk.SessionId, dataChunk);
                         }
                         else
                         {
-                            q(sessionId, dataChunk);
+                            mDataReceived(sessionId, dataChunk);
                         }
                     }
                 }
