@@ -590,25 +590,25 @@ namespace ZWave.Layers.Transport
             bool isComplete = false;
 
             long to = (toPosition > StorageHeader.STORAGE_HEADER_SIZE && toPosition < reader.BaseStream.Length) ? toPosition : reader.BaseStream.Length;
-            long di = (to < 1000000) ? ((to < 100000) ? to / 1 : to / 10) : (to / 100);
-            long re = 0;
-            int fr = 1;
+            long progressStep = (to < 1000000) ? ((to < 100000) ? to / 1 : to / 10) : (to / 100);
+            long readPosition = 0;
+            int nextStep = 1;
 
-            while ((reader.BaseStream.Position <= (to - 14)) && !isReadCanceled)
+            while ((reader.BaseStream.Position <= (to - DataChunk.HEADER_SIZE)) && !isReadCanceled)
             {
                 dataChunk = DataChunk.ReadDataChunk(ref isComplete, reader);
-                re = reader.BaseStream.Position;
+                readPosition = reader.BaseStream.Position;
 
                 if (progressCallback != null)
                 {
-                    if (re > di*fr)
+                    if (readPosition > progressStep*nextStep)
                     {
-                        fr++;
-                        progressCallback(re, to);
+                        nextStep++;
+                        progressCallback(readPosition, to);
                     }
-                    else if (re >= to)
+                    else if (readPosition >= to)
                     {
-                        progressCallback(re, to);
+                        progressCallback(readPosition, to);
                     }
                 }
 
