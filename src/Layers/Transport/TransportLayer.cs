@@ -132,7 +132,7 @@ namespace ZWave.Layers.Transport
 
         void Close(byte sessionId)
         {
-            SerialDataReceivedEventHandler handler = null;
+            SerialDataReceivedEventHandler handler = (sender, e) => SerialPortDataReceived(sessionId, e);
 
             Tools._writeDebugDiagnosticMessage(this.ToString(sessionId), true, true, 1);
 
@@ -143,14 +143,9 @@ namespace ZWave.Layers.Transport
                     try
                     {
                         var port = (SerialPort)portList[sessionId];
-                        if (handler == null)
-                        {
-                            handler = (sender, e) => SerialPortDataReceived(sessionId, e);
-                        }
-
                         port.DataReceived -= handler;
-                        ((SerialPort)portList[sessionId]).Close();
-                        ((SerialPort)portList[sessionId]).Dispose();
+                        port.Close();
+                        port.Dispose();
                         portList.Remove(sessionId);
                         Thread.Sleep(10);
                     }
@@ -251,17 +246,12 @@ namespace ZWave.Layers.Transport
 
         void TryOpen(byte sessionId)
         {
-            SerialDataReceivedEventHandler handler = null;
+            SerialDataReceivedEventHandler handler = (sender, e) => SerialPortDataReceived(sessionId, e);
             try
             {
                 var port = (SerialPort)portList[sessionId];
-                if (handler == null)
-                {
-                    handler = (sender, e) => SerialPortDataReceived(sessionId, e);
-                }
-
                 port.DataReceived += handler;
-                ((SerialPort)portList[sessionId]).Open();
+                port.Open();
                 Thread.Sleep(10);
             }
             catch (IOException ex)
