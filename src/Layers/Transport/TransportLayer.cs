@@ -30,7 +30,7 @@ namespace ZWave.Layers.Transport
 
         Action<byte, DataChunk> mDataReceived;
 
-        int mBaudRate = 115200;
+        int mBaudRate = (int)BaudRates.Rate_115200;
         byte mApiType;
         Thread readerThread = null;
         volatile bool isReadCanceled = false;
