@@ -109,7 +109,7 @@ namespace ZWave
         {
             dumpPath = fileName;
 
-            var commStatus = TransportLayer.Connect((byte)0xff,  new FileDataSource
+            var commStatus = TransportLayer.Connect(0xff, new FileDataSource
             {
                 SourceName = fileName,
                 IsKeepOpened = true,
@@ -149,9 +149,9 @@ namespace ZWave
         /// Exceptions from opening the port or reading the file are logged, not thrown, and the
         /// port and the capture file are still disposed.
         /// </summary>
-        public void WriteStorageTo(string path,string feedingPort,BaudRates mBaudRate)
+        public void WriteStorageTo(string path,string feedingPort,BaudRates baudRate)
         {            
-            using (SerialPort feedingSerialPort = new SerialPort(feedingPort,(int)mBaudRate,Parity.None,8,StopBits.One))
+            using (SerialPort feedingSerialPort = new SerialPort(feedingPort,(int)baudRate,Parity.None,8,StopBits.One))
             {
                 try
                 {
@@ -168,7 +168,7 @@ namespace ZWave
 
                     Boolean endOfFile = false;
 
-                    var total = (long)0;
+                    long total = 0;
                     var start = Tools.CurrentDateTime;
                     while (!endOfFile)
                     {
