@@ -212,7 +212,7 @@ namespace ZWave
         /// </summary>
         public void SaveStorageHeader(string filePath)
         {
-            BufferedStream dataRecordStream =  new BufferedStream(new FileStream(filePath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 2048), 2048);
+            BufferedStream dataRecordStream =  new BufferedStream(new FileStream(filePath, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, StorageHeader.STORAGE_HEADER_SIZE), StorageHeader.STORAGE_HEADER_SIZE);
             dataRecordStream.Seek(0, SeekOrigin.Begin);
             dataRecordStream.Write(openedStorageHeader.GetBuffer(), 0, StorageHeader.STORAGE_HEADER_SIZE);
             dataRecordStream.Close();
@@ -230,7 +230,7 @@ namespace ZWave
             openedPath = filePath;
             // The stream is opened outside the try, so a missing file throws to the caller instead
             // of returning false.
-            BinaryReader storageStream = new BinaryReader(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 2048));
+            BinaryReader storageStream = new BinaryReader(new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, StorageHeader.STORAGE_HEADER_SIZE));
             storageStream.BaseStream.Position = 0;
             try
             {
