@@ -55,7 +55,7 @@ namespace ZWave
             this.CommandMessage = commandMessage;
             this.Timeout = timeout;
             // Starts at zero so the full Timeout span must pass in ticks before expiry.
-            this.Elapsed = new TimeSpan(0, 0, 0, 0, 0);
+            this.Elapsed = TimeSpan.Zero;
             this.OnExpired = onExpired;
             this.Id = Guid.NewGuid();
         }
