@@ -22,11 +22,11 @@ namespace ZWave.Layers
         /// </summary>
         AutoResetEvent lockHandler = new AutoResetEvent(false);
 
-        public SessionLayerSync(SessionClient sessionLayer)
+        public SessionLayerSync(SessionClient sessionClient)
         {
 
 
-            SessionClient = sessionLayer;
+            SessionClient = sessionClient;
         }
 
 
