@@ -114,18 +114,18 @@ namespace ZWave.Layers.Transport
             try
             {
                 // get client socket from re-received packet
-                Packet theSockId = (Packet)asyn.AsyncState;
-                if (theSockId.thisSocket != null && theSockId.thisSocket.Connected)
+                Packet theSocPkt = (Packet)asyn.AsyncState;
+                if (theSocPkt.thisSocket != null && theSocPkt.thisSocket.Connected)
                 {
                     //end receive...
-                    int bytesReceived = theSockId.thisSocket.EndReceive(asyn);
+                    int bytesReceived = theSocPkt.thisSocket.EndReceive(asyn);
                     // Zero bytes means the peer closed the stream. No new receive is started,
                     // which ends the chain.
                     if (bytesReceived > 0)
                     {
                         if (DataReceived != null)
                         {
-                            DataReceived(this, new SocketDataReceivedEventArgs(theSockId.dataBuffer));
+                            DataReceived(this, new SocketDataReceivedEventArgs(theSocPkt.dataBuffer));
                         }
 
                         //wait again ...
