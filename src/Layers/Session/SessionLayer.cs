@@ -319,7 +319,6 @@ namespace ZWave.Layers.Session
                 {
                     Next(this.runningOperations[j], frame);
 
-                    Int32 k = 0;
                     // Each pulse entry pairs a node id (Key) with an optional operation (Value) of
                     // the running operation's session. The pair is always added to
                     // deferredOperationsPulseList so Wait will look at it.
@@ -328,7 +327,7 @@ namespace ZWave.Layers.Session
                         lock (locker)
                         {
                             blockWorker = false;
-                            for (k = this.runningOperations[j].DeferredPulseList.Count - 1; k >= 0; k--)
+                            for (Int32 k = this.runningOperations[j].DeferredPulseList.Count - 1; k >= 0; k--)
                             {
                                 var item = this.runningOperations[j].DeferredPulseList.ElementAt(k);
 
@@ -489,10 +488,9 @@ namespace ZWave.Layers.Session
                 }
                 if (pendingExclusiveOperations.Count > 0)
                 {
-                    byte[] keys = new byte[pendingExclusiveOperations.Count];
                     // Keys are copied first because the loop removes empty queues from the
                     // dictionary it iterates over.
-                    Array.Copy(pendingExclusiveOperations.Keys.ToArray(), keys, keys.Length);
+                    byte[] keys = pendingExclusiveOperations.Keys.ToArray();
                     foreach (byte sessionId in keys)
                     {
                         if (pendingExclusiveOperations[sessionId].Count > 0)
