@@ -10,8 +10,8 @@ namespace ZWave.Exceptions
 
         public static void Throw()
         {
-            string methodName = ZWaveException.GetMethodName(1) + " Failed";
-            throw new TransportLayerException(methodName);
+            string message = ZWaveException.GetMethodName(1) + " Failed";
+            throw new TransportLayerException(message);
         }
     }
 
@@ -22,8 +22,8 @@ namespace ZWave.Exceptions
 
         public static void Throw(string message)
         {
-            string methodName = ZWaveException.GetMethodName(1) + " Failed. " + message;
-            throw new OperationException(methodName);
+            string failureMessage = ZWaveException.GetMethodName(1) + " Failed. " + message;
+            throw new OperationException(failureMessage);
         }
     }
 }
