@@ -109,15 +109,12 @@ namespace ZWave
         {
             dumpPath = fileName;
 
-            var commStatus = TransportLayer.Connect(0xff, new FileDataSource
+            return TransportLayer.Connect(0xff, new FileDataSource
             {
                 SourceName = fileName,
                 IsKeepOpened = true,
                 ProgressCallback = progressCallback
             });
-
-
-            return commStatus;
         }
 
         public void SetStoragePath(string path,bool isOverWrite)
