@@ -289,10 +289,7 @@ namespace ZWave
             get
             {
 
-                var first = this.OperationUnits.FirstOrDefault(x => x.CommandHandler == null);
-
-
-                return (first == null);
+                return this.OperationUnits.FirstOrDefault(x => x.CommandHandler == null) == null;
 
             }
         
