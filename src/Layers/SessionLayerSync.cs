@@ -33,7 +33,6 @@ namespace ZWave.Layers
 
         public void Execute(OperationBase operation)
         {
-            Boolean result = false;
             // Replaces any CompletedCallback already on the operation.
             operation.CompletedCallback = CompletedFunc;
                    
@@ -43,7 +42,7 @@ namespace ZWave.Layers
 
             SessionClient.ExecuteAsync(operation);
 
-            result = lockHandler.WaitOne();
+            Boolean result = lockHandler.WaitOne();
 
             if (!result){
                 RequestTimeoutException.Throw();
